@@ -161,7 +161,7 @@ public class UpdaterWindow : Window
         };
 
         // Custom progress bar template with rounded corners
-        var progressBarStyle = new ControlTemplate(typeof(ProgressBar));
+        var progressBarTemplate = new ControlTemplate(typeof(ProgressBar));
         var grid = new FrameworkElementFactory(typeof(Grid));
         grid.SetValue(Grid.ClipToBoundsProperty, true);
 
@@ -201,8 +201,8 @@ public class UpdaterWindow : Window
         indicator.SetBinding(WidthProperty, multiBinding);
 
         grid.AppendChild(indicator);
-        progressBarStyle.VisualTree = grid;
-        _progressBar.Template = progressBarStyle;
+        progressBarTemplate.VisualTree = grid;
+        _progressBar.Template = progressBarTemplate;
 
         _progressContainer.Child = _progressBar;
         contentStack.Children.Add(_progressContainer);
